@@ -31,6 +31,7 @@ namespace IntegrateManagerService
 
         public IntegrateManagerService()
         {
+            InitializeComponent();
 			var version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 			_log = new Log(MivabexServices.Manager, version);
 			_store = new RunningStorage(_log);

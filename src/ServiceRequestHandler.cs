@@ -76,7 +76,7 @@ namespace IntegrateManagerService
                     {
                         // The response is built right away from the stored status, which is the
                         // state before the action, not after it.
-                        _serviceActions.StartService(request.RequestBody.ServiceName).Start();
+                        _serviceActions.StartService(request.RequestBody.ServiceName);
                     }
                     catch (MivabexServiceException e)
                     {
@@ -108,7 +108,7 @@ namespace IntegrateManagerService
                         _log.DebugLogMessage("IntegrateManagerServiceHandleServiceRequest", $"Stopping service: {request.RequestBody.ServiceName}.  Disabling auto service restart for 60 seconds.");
                         // The stored lock is saved in finally, so it is kept even if the stop call
                         // throws.
-                        _serviceActions.StopService(request.RequestBody.ServiceName, request.RequestBody.DelayActionInSeconds).Start();
+                        _serviceActions.StopService(request.RequestBody.ServiceName, request.RequestBody.DelayActionInSeconds);
                     }
                     catch (MivabexServiceException e)
                     {
@@ -137,7 +137,7 @@ namespace IntegrateManagerService
                     try
                     {
                         _log.DebugLogMessage("IntegrateManagerServiceHandleServiceRequest", $"Stopping service: {request.RequestBody.ServiceName}.  Disabling auto service restart for 60 seconds.");
-                        _serviceActions.RestartService(request.RequestBody.ServiceName, request.RequestBody.DelayActionInSeconds).Start();
+                        _serviceActions.RestartService(request.RequestBody.ServiceName, request.RequestBody.DelayActionInSeconds);
                     }
                     catch (MivabexServiceException e)
                     {

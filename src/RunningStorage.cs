@@ -19,6 +19,7 @@ namespace IntegrateManagerService {
             _log = log;
 			_storage = new Storage();
 			_storage.Integrations = new List<IntegrationStorage>();
+			_storage.Installations = new List<IntegartionsList>();
         }
 
         /// <summary>
@@ -60,11 +61,11 @@ namespace IntegrateManagerService {
         }
 
         /// <summary>
-        /// Replaces every entry with a matching port. Always returns false; unmatched ports are not
-        /// added.
+        /// Replaces every entry with a matching port. Returns false when no entry has that port;
+        /// unmatched ports are not added.
         /// </summary>
         public bool UpdateIntegration(IntegrationStorage newInt) {
-            bool updated = false;
+            bool updated = _storage.Integrations.Any(integration => integration.Port == newInt.Port);
             // Select the matching port number
             _storage.Integrations = _storage.Integrations.Select(integration => integration.Port == newInt.Port ? newInt : integration).ToList();
             return updated;
@@ -123,8 +124,6 @@ namespace IntegrateManagerService {
         /// </summary>
         public IntegartionsList GetInstall(string name)
         {
-            // Installations is never set in the constructor. Until it is assigned, this and the
-            // other installation members throw.
             foreach (var item in _storage.Installations)
             {
                 if (name.Equals(item.ProcessName))
@@ -172,19 +171,21 @@ namespace IntegrateManagerService {
         /// </summary>
         public void SaveupdateCloudIntegartion(IntegartionsList install)
         {
-            // Adding to or removing from Installations while enumerating it throws on the next
-            // step. An empty list means install is never added.
+            // An install already stored under that name gets the new cloud version; any other is
+            // added.
+            var saved = false;
             foreach (var item in _storage.Installations)
             {
-                if (!item.ProcessName.Equals(install.ProcessName))
-                {
-                    _storage.Installations.Add(install);
-                } else
+                if (item.ProcessName.Equals(install.ProcessName))
                 {
                     var insta = item;
                     insta.CloudVersion = install.CloudVersion;
-                    _storage.Installations.Remove(insta);
+                    saved = true;
                 }
+            }
+            if (!saved)
+            {
+                _storage.Installations.Add(install);
             }
         }
 

@@ -246,14 +246,17 @@ namespace IntegrateManagerService
         /// </summary>
         public void InstallServices()
         {
-            new Process
+            using (var updater = new Process
             {
                 StartInfo =
                 {
                     FileName = $@"C:\Mivabex\Integrate\Tools\ManagerUpdater\{MivabexServices.ManagerUpdater}.exe",
                     Arguments = $@"-install"
                 }
-            }.Start();
+            })
+            {
+                updater.Start();
+            }
 
             _log.LogMessage($"ServiceActions : InstallServices", "Started ManagerUpdater.exe. It will update and restart the IntegrateManagerService.");
         }
@@ -283,8 +286,8 @@ namespace IntegrateManagerService
 
         /// <summary>
         /// Each tool is killed before its files are restored so its files can be replaced. The
-        /// restore tasks are not awaited, so the updater may start with "-rollback" before they
-        /// finish. The updater starts even when neither backup folder exists.
+        /// updater starts with "-rollback" once the restores have finished, even when neither
+        /// backup folder exists.
         /// </summary>
         public void RollbackToBackups()
         {
@@ -293,7 +296,7 @@ namespace IntegrateManagerService
                 _log.DebugLogMessage("ServiceActions : RollbackToBackups", "Rolling back " + MivabexServices.ManagerUpdater);
 
                 StopTool(MivabexServices.ManagerUpdater);
-                _ = _updateHandler.RestoreBackup(@"C:\Mivabex\", MivabexServices.ManagerUpdater, $@"C:\Mivabex\Integrate\Tools\{MivabexServices.ManagerUpdater}\");
+                _updateHandler.RestoreBackup(@"C:\Mivabex\", MivabexServices.ManagerUpdater, $@"C:\Mivabex\Integrate\Tools\{MivabexServices.ManagerUpdater}\").Wait();
             }
 
             if (_fileManager.DoesDirectoryExist($@"C:\Mivabex\Backups\{MivabexServices.ApplicationManager}\"))
@@ -301,17 +304,20 @@ namespace IntegrateManagerService
                 _log.DebugLogMessage("ServiceActions : RollbackToBackups", "Rolling back " + MivabexServices.ApplicationManager);
 
                 StopTool(MivabexServices.ApplicationManager);
-                _ = _updateHandler.RestoreBackup(@"C:\Mivabex\", MivabexServices.ApplicationManager, $@"C:\Mivabex\Integrate\Tools\{MivabexServices.ApplicationManager}\");
+                _updateHandler.RestoreBackup(@"C:\Mivabex\", MivabexServices.ApplicationManager, $@"C:\Mivabex\Integrate\Tools\{MivabexServices.ApplicationManager}\").Wait();
             }
 
-            new Process
+            using (var updater = new Process
             {
                 StartInfo =
                 {
                     FileName = $@"C:\Mivabex\Integrate\Tools\ManagerUpdater\{MivabexServices.ManagerUpdater}.exe",
                     Arguments = $@"-rollback"
                 }
-            }.Start();
+            })
+            {
+                updater.Start();
+            }
 
             _log.LogMessage($"ServiceActions : InstallServices", "Started ManagerUpdater.exe. It will rollback all services and applications.");
         }

@@ -66,7 +66,7 @@ namespace IntegrateManagerService
             {
                 // Every branch below uses this integration, so a lookup that throws or returns
                 // null ends up in the outer catch and the result is "{}".
-                var integration = _store.GetIntegration(request.RequestBody.ServiceName);
+                var integration = _store.GetIntegration(request.RequestBody?.ServiceName ?? request.Service);
 
                 if (request.RequestType == ServiceManagementRequestType.ServiceControl && request.RequestBody.Action == ServiceManagementActions.Start)
                 {
@@ -229,6 +229,19 @@ namespace IntegrateManagerService
                         response.Response.Add(resp);
                     }
                 }
+                else if (request.RequestType == ServiceManagementRequestType.GetServices)
+                {
+                    response.Response.Add(new LIServiceObject
+                    {
+                        Name = integration.ProcessName,
+                        Port = integration.Port,
+                        Version = integration.Version,
+                        State = integration.Status,
+                        Problem = false,
+                        Action = false,
+                        Status = integration.Status ? "Online" : "Offline"
+                    });
+                }
 
                 // This is reached only when no exception occurred. Any failure above leaves the
                 // response as "{}".
@@ -319,7 +332,7 @@ namespace IntegrateManagerService
         {
             const string path = @"C:\Mivabex\Integrate\Settings\IntegrateServiceSettings.json";
             _worker.GenerateIntegrateServiceSettings(path, MivabexServices.Integrate, MivabexServiceTcpPorts.Integrate, settings.Settings.Debug, settings.Settings.Sites, settings.Settings.ServerUrl, settings.Settings.MivabexClientId);
-            var out_settings = _worker.GetServiceSettings(path);
+            var out_settings = _worker.GetIntegrateServiceSettings(path);
             if (out_settings == null) { return "{}"; }
             return JsonConvert.SerializeObject(out_settings);
         }
@@ -332,10 +345,9 @@ namespace IntegrateManagerService
             else if (settings.Settings.Process == MivabexServices.VisionAeros) { path = @"C:\Mivabex\Integrate\Settings\IntegrateVisionAerosServiceSettings.json"; }
             else { return "{}"; }
 
-            // The cast throws when DataAnalyticsEnabled is null. That happens after the path is
-            // chosen and before anything is written.
-            _worker.GeneratePmsServiceSettings(path, settings.Settings.Process, settings.Settings.Port, settings.Settings.Debug, settings.Settings.Sites, (bool)settings.Settings.DataAnalyticsEnabled);
-            var out_settings = _worker.GetServiceSettings(path);
+            // A DataAnalyticsEnabled left unset is saved as false.
+            _worker.GeneratePmsServiceSettings(path, settings.Settings.Process, settings.Settings.Port, settings.Settings.Debug, settings.Settings.Sites, settings.Settings.DataAnalyticsEnabled ?? false);
+            var out_settings = _worker.GetPmsServiceSettings(path);
             if (out_settings == null) { return "{}"; }
             return JsonConvert.SerializeObject(out_settings);
         }
@@ -344,7 +356,7 @@ namespace IntegrateManagerService
         {
             const string path = @"C:\Mivabex\Integrate\Settings\IntegrateCallingServiceSettings.json";
             _worker.GenerateCallingServiceSettings(path, settings.Settings);
-            var out_settings = _worker.GetServiceSettings(path);
+            var out_settings = _worker.GetCallingServiceSettings(path);
             if (out_settings == null) { return "{}"; }
             return JsonConvert.SerializeObject(out_settings);
         }

@@ -49,6 +49,13 @@ namespace IntegrateManagerService
                         Task.WaitAll(_serviceActions.CheckAllStatus(allIntegrations.ToArray(), _autoRestartServices)); 
                         return;
                     };
+                    mythread.RunWorkerCompleted += (o, e) =>
+                    {
+                        if (e.Error != null)
+                        {
+                            _log.LogError($"ServiceRestartWorker", $"Service status check failed. Exception: {e.Error}");
+                        }
+                    };
                     mythread.RunWorkerAsync();
                     return;
 
@@ -78,11 +85,15 @@ namespace IntegrateManagerService
             // Throws if no worker has been built yet, because the static token source would still
             // be null.
             var task = new Task(
-                       async (_) =>
+                       async (token) =>
                        {
                            // Delay is in milliseconds. For example, 60 seconds gives 60000.
                            await Task.Delay(delaySeconds * 1000);
-                           _autoRestartServices = true;
+                           // A worker disposed during the delay leaves auto-restart off.
+                           if (!((CancellationToken)token).IsCancellationRequested)
+                           {
+                               _autoRestartServices = true;
+                           }
                            return;
                        }
                        , _cancellationTokenSource.Token

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Integrate.SharedFunctions;
 using Xunit;
 
@@ -109,6 +110,22 @@ namespace IntegrateManagerService.Tests
             _store.SaveID("client-1");
             ExecuteOnce("[{\"key\":\"Services\",\"requestType\":\"Rollback\"}]");
             Assert.True(TestHelpers.WaitUntil(() => TestHelpers.ReadUpdaterLog().Contains(" -rollback")));
+        }
+
+        private class SlowRestore : IUpdateHandler
+        {
+            public Task Restore = Task.CompletedTask;
+            public void InstallTool(string app) { }
+            public Task RestoreBackup(string root, string app, string destination) => Restore = Task.Delay(500);
+        }
+
+        [Fact]
+        public void RollbackStartsTheUpdaterOnlyOnceTheRestoreIsDone()
+        {
+            Directory.CreateDirectory(Paths.Local(@"C:\Mivabex\Backups\ApplicationManager\"));
+            var restore = new SlowRestore();
+            new ServiceActions(_store, TestHelpers.Log, null, restore, new FileManager(TestHelpers.Log)).RollbackToBackups();
+            Assert.True(restore.Restore.IsCompleted);
         }
 
         [Fact]

@@ -28,5 +28,16 @@ namespace IntegrateManagerService.Tests
             Assert.True(store.GetIntegration("IntegrateService").Status);
             Assert.False(store.GetIntegration("IntegrateEmisWebService").Status);
         }
+
+        [Fact]
+        public void SavingACloudInstallAddsItOnceAndUpdatesItsCloudVersion()
+        {
+            var store = new RunningStorage(TestHelpers.Log);
+            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ApplicationManager", CloudVersion = "1.0" });
+            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ApplicationManager", CloudVersion = "1.1" });
+            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ManagerUpdater", CloudVersion = "2.0" });
+            Assert.Equal(2, store.GetInstCount());
+            Assert.Equal("1.1", store.GetInstall("ApplicationManager").CloudVersion);
+        }
     }
 }

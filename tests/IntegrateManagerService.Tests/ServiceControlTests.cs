@@ -85,6 +85,7 @@ namespace IntegrateManagerService.Tests
             CheckAllStatus();
             Assert.False(integration.LockStatus);
             Assert.Contains("\"name\":\"IntegrateEmisWebService\",\"port\":8791,\"version\":null,\"state\":true", TestHelpers.Send(Port, "{\"key\":\"Services\",\"requestType\":\"GetServices\"}"));
+            Assert.Equal("{\"requestType\":\"GetServices\",\"response\":[{\"name\":\"IntegrateEmisWebService\",\"port\":8791,\"version\":null,\"state\":true,\"problem\":false,\"action\":false,\"status\":\"Online\"}]}", TestHelpers.Send(Port, "{\"key\":\"Services\",\"requestType\":\"GetServices\",\"service\":\"IntegrateEmisWebService\"}"));
         }
 
         [Fact]

@@ -63,10 +63,11 @@ namespace IntegrateManagerService.Tests
             Assert.Equal("{\"service\":\"IntegrateManagerService\",\"port\":666,\"debug\":true}", Update("IntegrateManagerService", "{\"debug\":true}"));
             Assert.Equal("{\"service\":\"IntegrateManagerService\",\"port\":666,\"debug\":true}", Get("IntegrateManagerService"));
 
-            Assert.Equal("{\"service\":\"IntegrateService\",\"port\":8790,\"debug\":true}", Update("IntegrateService", "{\"debug\":true,\"sites\":[\"A81001\"],\"serverUrl\":\"http://127.0.0.1:8081\",\"mivabexClientId\":\"client-1\"}"));
+            Assert.Equal("{\"sites\":[\"A81001\"],\"serverUrl\":\"http://127.0.0.1:8081\",\"mivabexClientId\":\"client-1\",\"service\":\"IntegrateService\",\"port\":8790,\"debug\":true}", Update("IntegrateService", "{\"debug\":true,\"sites\":[\"A81001\"],\"serverUrl\":\"http://127.0.0.1:8081\",\"mivabexClientId\":\"client-1\"}"));
             Assert.Equal("{\"sites\":[\"A81001\"],\"serverUrl\":\"http://127.0.0.1:8081\",\"mivabexClientId\":\"client-1\",\"service\":\"IntegrateService\",\"port\":8790,\"debug\":true}", Get("IntegrateService"));
 
-            Assert.Equal("{\"service\":\"IntegrateEmisWebService\",\"port\":8791,\"debug\":false}", Update("IntegratePmsService", "{\"process\":\"IntegrateEmisWebService\",\"port\":8791,\"sites\":[\"A81001\"],\"dataAnalyticsEnabled\":true}"));
+            Assert.Contains("\"process\":\"IntegrateEmisWebService\",\"sites\":[\"A81001\"],\"dataAnalyticsEnabled\":false", Update("IntegratePmsService", "{\"process\":\"IntegrateEmisWebService\",\"port\":8791,\"sites\":[\"A81001\"]}"));
+            Assert.Contains("\"process\":\"IntegrateEmisWebService\",\"sites\":[\"A81001\"],\"dataAnalyticsEnabled\":true", Update("IntegratePmsService", "{\"process\":\"IntegrateEmisWebService\",\"port\":8791,\"sites\":[\"A81001\"],\"dataAnalyticsEnabled\":true}"));
             ParseOnce();
             Assert.Contains("\"process\":\"IntegrateEmisWebService\",\"sites\":[\"A81001\"],\"dataAnalyticsEnabled\":true", Get("IntegratePmsService"));
 

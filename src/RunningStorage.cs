@@ -19,26 +19,25 @@ namespace IntegrateManagerService {
             _log = log;
 			_storage = new Storage();
 			_storage.Integrations = new List<IntegrationStorage>();
-			_storage.Installations = new List<IntegartionsList>();
+			_storage.Installations = new List<InstallationStorage>();
         }
 
         /// <summary>
-        /// Rejects port 0 and any port already in the list. The portUsed flag is true when the port
-        /// is free, despite its name.
+        /// Rejects port 0 and any port already in the list.
         /// </summary>
         public bool AddIntegration(IntegrationStorage newInt) {
             var added = false;
-            var portUsed = true;
+            var portFree = true;
 
             if (_storage.Integrations != null) {
                 foreach (var integration in _storage.Integrations) {
                     if (integration.Port == newInt.Port) {
-                        portUsed = false;
+                        portFree = false;
                     }
                 }
             }
 
-            if (portUsed && newInt.Port != 0) {
+            if (portFree && newInt.Port != 0) {
                 _storage.Integrations.Add(newInt);
                 added = true;
             }
@@ -99,8 +98,7 @@ namespace IntegrateManagerService {
 
         public void ClearAll()
         {
-            List<IntegrationStorage> Intergrations = new List<IntegrationStorage>();
-            _storage.Integrations = Intergrations;
+            _storage.Integrations = new List<IntegrationStorage>();
         }
 
         /// <summary>
@@ -122,7 +120,7 @@ namespace IntegrateManagerService {
         /// <summary>
         /// Gets an Installation and returns the Installation or returns an blank Installation.
         /// </summary>
-        public IntegartionsList GetInstall(string name)
+        public InstallationStorage GetInstall(string name)
         {
             foreach (var item in _storage.Installations)
             {
@@ -131,14 +129,14 @@ namespace IntegrateManagerService {
                     return item;
                 }
             }
-            return new IntegartionsList();
+            return new InstallationStorage();
         }
 
         /// <summary>
         /// Create an out copy of all Installations stored
         /// </summary>
-        /// <param name="allInstalls"> The <see cref="List<IntegartionsList>"/> of all currently stored Installations </param>
-        public void GetAllIntalls(out List<IntegartionsList> allInstalls) { 
+        /// <param name="allInstalls"> The <see cref="List<InstallationStorage>"/> of all currently stored Installations </param>
+        public void GetAllInstalls(out List<InstallationStorage> allInstalls) { 
             allInstalls = _storage.Installations;
         }
  
@@ -161,15 +159,15 @@ namespace IntegrateManagerService {
         }
 
         [System.Obsolete]
-        public void ClearListInts()
+        public void ClearAllInstalls()
         {
-            _storage.Installations = new List<IntegartionsList>(); 
+            _storage.Installations = new List<InstallationStorage>(); 
         }
 
         /// <summary>
-        /// void SaveupdateCloudIntegartion takes in an install and Saves details to and IntegartionsList.
+        /// void SaveUpdateCloudIntegration takes in an install and Saves details to an InstallationStorage.
         /// </summary>
-        public void SaveupdateCloudIntegartion(IntegartionsList install)
+        public void SaveUpdateCloudIntegration(InstallationStorage install)
         {
             // An install already stored under that name gets the new cloud version; any other is
             // added.
@@ -178,8 +176,7 @@ namespace IntegrateManagerService {
             {
                 if (item.ProcessName.Equals(install.ProcessName))
                 {
-                    var insta = item;
-                    insta.CloudVersion = install.CloudVersion;
+                    item.CloudVersion = install.CloudVersion;
                     saved = true;
                 }
             }
@@ -207,7 +204,7 @@ namespace IntegrateManagerService {
         // Say whether the integration is running or not
         [JsonProperty("status")]
         public bool Status { get; set; }
-        //Locl process
+        // Lock process
         [JsonProperty("lockStatus")]
         public bool LockStatus { get; set; }
 
@@ -218,7 +215,7 @@ namespace IntegrateManagerService {
     /// <summary>
     /// Tracks install, cloud and backup versions for one process, keyed by ProcessName.
     /// </summary>
-    public class IntegartionsList
+    public class InstallationStorage
     {
         // The name of the integration , e.g PMS
         [JsonProperty("process_name")]
@@ -233,7 +230,7 @@ namespace IntegrateManagerService {
         public string BackupLocation { get; set; }
         [JsonProperty("status")]
         public bool Status { get; set; }
-        //Locl process
+        // Lock process
         [JsonProperty("lockStatus")]
         public bool LockStatus { get; set; }
     }
@@ -248,6 +245,6 @@ namespace IntegrateManagerService {
         [JsonProperty("mivabexClientID")]
         public string MivabexClientID { get; set; }
         [JsonProperty("installations")]
-        public List<IntegartionsList> Installations { get; set; }
+        public List<InstallationStorage> Installations { get; set; }
     }
 }

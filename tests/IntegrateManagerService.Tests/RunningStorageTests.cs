@@ -33,9 +33,9 @@ namespace IntegrateManagerService.Tests
         public void SavingACloudInstallAddsItOnceAndUpdatesItsCloudVersion()
         {
             var store = new RunningStorage(TestHelpers.Log);
-            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ApplicationManager", CloudVersion = "1.0" });
-            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ApplicationManager", CloudVersion = "1.1" });
-            store.SaveupdateCloudIntegartion(new IntegartionsList { ProcessName = "ManagerUpdater", CloudVersion = "2.0" });
+            store.SaveUpdateCloudIntegration(new InstallationStorage { ProcessName = "ApplicationManager", CloudVersion = "1.0" });
+            store.SaveUpdateCloudIntegration(new InstallationStorage { ProcessName = "ApplicationManager", CloudVersion = "1.1" });
+            store.SaveUpdateCloudIntegration(new InstallationStorage { ProcessName = "ManagerUpdater", CloudVersion = "2.0" });
             Assert.Equal(2, store.GetInstCount());
             Assert.Equal("1.1", store.GetInstall("ApplicationManager").CloudVersion);
         }

@@ -54,7 +54,7 @@ namespace IntegrateManagerService
             _log.DebugLogMessage(nameof(IntegrateManagerService) + " : OnStart", $"TLS version: { ServicePointManager.SecurityProtocol }");
             // The socket API listens on loopback only, at this fixed port. The same value is
             // written into a newly generated settings template.
-            const int port = 666;
+            const int port = MivabexServiceTcpPorts.Manager;
             var ep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
 			
             // Stopping all services
@@ -70,8 +70,6 @@ namespace IntegrateManagerService
             _socketServer = new SocketListener(_store, _log, ep, settingsWorker, _serviceActions, _globalCancellationTokenSource);
             var cloudExecutor = new CloudExecutor(_store, _log, networkManager, _fileManager, _serviceActions, _globalCancellationTokenSource);
             
-            var serviceSettings = new ServiceSettings();
-
             // When the file is missing, a template is written and then read back right away.
             // Startup only continues if that template already has a usable port.
             if (!_fileManager.DoesFileExist(@"C:\Mivabex\Integrate\Settings\IntegrateManagerServiceSettings.json"))
@@ -79,7 +77,7 @@ namespace IntegrateManagerService
                 settingsWorker.GenerateServiceSettings(@"C:\Mivabex\Integrate\Settings\IntegrateManagerServiceSettings.json", MivabexServices.Manager, port, false);
                 _log.LogError(nameof(IntegrateManagerService) + " : OnStart", @"Settings file missing. A blank template has been created at C:\Mivabex\Integrate\Settings\IntegrateManagerServiceSettings.json");
             }
-            serviceSettings = settingsWorker.GetServiceSettings(@"C:\Mivabex\Integrate\Settings\IntegrateManagerServiceSettings.json");
+            var serviceSettings = settingsWorker.GetServiceSettings(@"C:\Mivabex\Integrate\Settings\IntegrateManagerServiceSettings.json");
             // A missing or non-positive port ends OnStart without starting any worker threads. The
             // service still reports as running.
             if (serviceSettings == null || serviceSettings.Port < 1)

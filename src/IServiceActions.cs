@@ -9,9 +9,9 @@ namespace IntegrateManagerService
     public interface IServiceActions
     {
         void CancelActionsInProgress();
-        Task StartService(string process_name, double maxTimeoutSeconds = 60);
+        Task StartService(string processName, double maxTimeoutSeconds = 60);
         Task StartServiceWithException(string processName, double maxTimeoutSeconds = 60);
-        Task StopService(string process_name, int delayServiceRestartSeconds = 0);
+        Task StopService(string processName, int delayServiceRestartSeconds = 0);
         Task RestartService(string processName, int delayServiceRestartSeconds = 0, double maxTimeoutSeconds = 60);
         /// <summary>
         /// Returns one task per integration passed in; autoRestart decides whether stopped ones get

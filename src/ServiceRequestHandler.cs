@@ -38,7 +38,7 @@ namespace IntegrateManagerService
             var jsonResponse = "{}";
             // For ServiceControl requests the action name is reported as the request type, for
             // example "Start" instead of "ServiceControl".
-            response.RequestType = (request.RequestType == "ServiceControl" ? request.RequestBody.Action : request.RequestType);
+            response.RequestType = (request.RequestType == ServiceManagementRequestType.ServiceControl ? request.RequestBody.Action : request.RequestType);
             response.Response = new System.Collections.Generic.List<LIServiceObject>();
 
             _log.LogMessage("ServiceRequestHandler", "Request is: " + request.RequestType);
@@ -285,11 +285,11 @@ namespace IntegrateManagerService
                     // several are registered.
                     var path = string.Empty;
                     _store.GetAllIntegrations(out var integrations);
-                    foreach (var HIE in integrations)
+                    foreach (var integration in integrations)
                     {
-                        if (HIE.ProcessName == MivabexServices.EmisWeb) { path = @"C:\Mivabex\Integrate\Settings\IntegrateEmisWebServiceSettings.json"; break; }
-                        else if (HIE.ProcessName == MivabexServices.SystmOne) { path = @"C:\Mivabex\Integrate\Settings\IntegrateSystmOneServiceSettings.json"; break; }
-                        else if (HIE.ProcessName == MivabexServices.VisionAeros) { path = @"C:\Mivabex\Integrate\Settings\IntegrateVisionAerosServiceSettings.json"; break; }
+                        if (integration.ProcessName == MivabexServices.EmisWeb) { path = @"C:\Mivabex\Integrate\Settings\IntegrateEmisWebServiceSettings.json"; break; }
+                        else if (integration.ProcessName == MivabexServices.SystmOne) { path = @"C:\Mivabex\Integrate\Settings\IntegrateSystmOneServiceSettings.json"; break; }
+                        else if (integration.ProcessName == MivabexServices.VisionAeros) { path = @"C:\Mivabex\Integrate\Settings\IntegrateVisionAerosServiceSettings.json"; break; }
                     }
                     if (string.IsNullOrEmpty(path)) { return "{}"; }
 

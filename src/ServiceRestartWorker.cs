@@ -43,20 +43,20 @@ namespace IntegrateManagerService
                 x =>
                 {
                     _store.GetAllIntegrations(out var allIntegrations);
-                    var mythread = new System.ComponentModel.BackgroundWorker();
-                    mythread.DoWork += (o, e) => 
+                    var statusCheckWorker = new System.ComponentModel.BackgroundWorker();
+                    statusCheckWorker.DoWork += (o, e) => 
                     { 
                         Task.WaitAll(_serviceActions.CheckAllStatus(allIntegrations.ToArray(), _autoRestartServices)); 
                         return;
                     };
-                    mythread.RunWorkerCompleted += (o, e) =>
+                    statusCheckWorker.RunWorkerCompleted += (o, e) =>
                     {
                         if (e.Error != null)
                         {
                             _log.LogError($"ServiceRestartWorker", $"Service status check failed. Exception: {e.Error}");
                         }
                     };
-                    mythread.RunWorkerAsync();
+                    statusCheckWorker.RunWorkerAsync();
                     return;
 
                 }, null, TimeSpan.Zero, TimeSpan.FromSeconds(intervalSeconds)

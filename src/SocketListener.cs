@@ -65,7 +65,7 @@ namespace IntegrateManagerService
                 var result = string.Empty;
                 // The request runs on a task tied to the shared token. If cancellation comes
                 // before the task starts, it ends as Canceled and nothing is sent.
-                var handlePMSSocket = new Task(() =>
+                var handleRequestTask = new Task(() =>
                 {
                     if (_cancellationTokenSource.IsCancellationRequested) return;
                     if (baseRequest.Key == ManagementRequestTypes.Services)
@@ -107,10 +107,10 @@ namespace IntegrateManagerService
                 }, _cancellationTokenSource.Token);
                 // Exceptions inside the task, including send failures, surface only here. The
                 // outer catch blocks only see failures before Start.
-                handlePMSSocket.ContinueWith((_) => RunningLog.LogError($"{nameof(SocketListener)} : ParseReceivedMessage", "Unknown exception thrown attempting to start new ServiceRequestHandler thread"), TaskContinuationOptions.OnlyOnFaulted);
-                handlePMSSocket.ContinueWith((_) => RunningLog.DebugLogMessage($"{nameof(SocketListener)} : ParseReceivedMessage", "Successfully handled socket request"), TaskContinuationOptions.OnlyOnRanToCompletion);
-                handlePMSSocket.ContinueWith((_) => RunningLog.DebugLogMessage($"{nameof(SocketListener)} : ParseReceivedMessage", "Cancelling SocketListener.ParseReceivedMessage task..."), TaskContinuationOptions.OnlyOnCanceled);
-                handlePMSSocket.Start();
+                handleRequestTask.ContinueWith((_) => RunningLog.LogError($"{nameof(SocketListener)} : ParseReceivedMessage", "Unknown exception thrown attempting to start new ServiceRequestHandler thread"), TaskContinuationOptions.OnlyOnFaulted);
+                handleRequestTask.ContinueWith((_) => RunningLog.DebugLogMessage($"{nameof(SocketListener)} : ParseReceivedMessage", "Successfully handled socket request"), TaskContinuationOptions.OnlyOnRanToCompletion);
+                handleRequestTask.ContinueWith((_) => RunningLog.DebugLogMessage($"{nameof(SocketListener)} : ParseReceivedMessage", "Cancelling SocketListener.ParseReceivedMessage task..."), TaskContinuationOptions.OnlyOnCanceled);
+                handleRequestTask.Start();
             }
             catch (JsonReaderException e)
             {

@@ -171,7 +171,7 @@ namespace IntegrateManagerService
                         Status = integration.Status ? "Online" : "Offline"
                     });
                 }
-                else if (request.RequestType == ServiceManagementRequestType.InstallIntegration)
+                else if (request.RequestType == ServiceManagementRequestType.InstallIntegration || request.RequestType == ServiceManagementRequestType.GetServices)
                 {
                     response.Response.Add(new LIServiceObject
                     {
@@ -228,19 +228,6 @@ namespace IntegrateManagerService
                     {
                         response.Response.Add(resp);
                     }
-                }
-                else if (request.RequestType == ServiceManagementRequestType.GetServices)
-                {
-                    response.Response.Add(new LIServiceObject
-                    {
-                        Name = integration.ProcessName,
-                        Port = integration.Port,
-                        Version = integration.Version,
-                        State = integration.Status,
-                        Problem = false,
-                        Action = false,
-                        Status = integration.Status ? "Online" : "Offline"
-                    });
                 }
 
                 // This is reached only when no exception occurred. Any failure above leaves the
